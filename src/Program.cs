@@ -19,7 +19,7 @@ Where:
 {0}
 
 It has been copied to the clipboard.";
-		private const string ProgramName = "Warcraft Text Parser";
+		internal const string ProgramName = "Warcraft Text Parser";
 		/// <summary>
 		/// The main entry point for the application.
 		/// </summary>

@@ -187,7 +187,7 @@ namespace WarcraftScreenshotReader {
 
         private static readonly char[] CharacterTableArray = CharacterTable.ToCharArray();
 
-        private const string CharacterTable = "1234567890abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTIVWXYZ- ";
+        private const string CharacterTable = "1234567890abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ- ";
         private const int Base = 3;
         private const int SymbolsPerCharacter = 4;
         private const int MaxLines = 3;
