@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace WarcraftScreenshotReader {
@@ -8,7 +9,7 @@ namespace WarcraftScreenshotReader {
     public class MainForm : Form {
         public MainForm() {
             Text = Program.ProgramName;
-            ClientSize = new System.Drawing.Size(800, 600);
+            ClientSize = new Size(800, 600);
 
             screenshotPictureBox = new PictureBox();
             screenshotPictureBox.Dock = DockStyle.Fill;
