@@ -19,6 +19,10 @@ Where:
 {0}
 
 It has been copied to the clipboard.";
+		private const string NoCodeMessage =
+@"No valid save code was found in the screenshot.
+
+The clipboard has been cleared.";
 		internal const string ProgramName = "Warcraft Text Parser";
 		/// <summary>
 		/// The main entry point for the application.
@@ -70,7 +74,7 @@ It has been copied to the clipboard.";
 					Clipboard.Clear();
 				}
 
-				MessageBox.Show(string.Format(DecodeMessage, saveCode), ProgramName);
+				MessageBox.Show(success ? string.Format(DecodeMessage, saveCode) : NoCodeMessage, ProgramName);
 			}
 			else
 			{

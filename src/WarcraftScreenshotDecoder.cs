@@ -17,10 +17,25 @@ namespace WarcraftScreenshotReader {
             decoderPlugins = new List<IDecoderPlugin>();
 
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
-                foreach (Type type in assembly.GetTypes()) {
-                    if (type.IsClass && !type.IsAbstract && typeof(IDecoderPlugin).IsAssignableFrom(type)) {
-                        IDecoderPlugin plugin = (IDecoderPlugin) Activator.CreateInstance(type);
-                        decoderPlugins.Add(plugin);
+                Type[] types;
+                try {
+                    types = assembly.GetTypes();
+                } catch (ReflectionTypeLoadException ex) {
+                    // A library whose own dependencies cannot be resolved still gives the types that
+                    // loaded; the others are null.
+                    types = ex.Types;
+                }
+
+                foreach (Type type in types) {
+                    if (type != null && type.IsClass && !type.IsAbstract && typeof(IDecoderPlugin).IsAssignableFrom(type)) {
+                        try {
+                            IDecoderPlugin plugin = (IDecoderPlugin) Activator.CreateInstance(type);
+                            decoderPlugins.Add(plugin);
+                        } catch (Exception ex) {
+                            // A plugin that cannot be created, such as one without a parameterless
+                            // constructor, is logged and the rest still load.
+                            Console.Error.WriteLine(ex);
+                        }
                     }
                 }
             }

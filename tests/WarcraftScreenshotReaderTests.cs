@@ -1,9 +1,12 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace WarcraftScreenshotReader.Tests {
@@ -82,6 +85,17 @@ namespace WarcraftScreenshotReader.Tests {
         public void PluginsAreToldEachDecodedCode() {
             Color[,] picture = Screenshot.New();
             Screenshot.Paint(picture, 20, 10, "plugin" + Screenshot.Checksum("plugin"));
+
+            // A library whose dependency is gone, and UncreatablePlugin below, are passed over.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            CompilerParameters dependency = new CompilerParameters { OutputAssembly = Path.Combine(folder, "Dependency.dll") };
+            CompilerParameters library = new CompilerParameters(new[] { dependency.OutputAssembly }, Path.Combine(folder, "Library.dll"));
+            using (CSharpCodeProvider compiler = new CSharpCodeProvider()) {
+                compiler.CompileAssemblyFromSource(dependency, "public class Base {}");
+                compiler.CompileAssemblyFromSource(library, "public class Derived : Base {}");
+            }
+            File.Delete(dependency.OutputAssembly);
+            Assembly.LoadFrom(library.OutputAssembly);
             WarcraftScreenshotDecoder.ReloadPlugins();
             Told.Clear();
 
@@ -114,6 +128,11 @@ namespace WarcraftScreenshotReader.Tests {
                 Told.Add("ThrowingPlugin " + code);
                 throw new InvalidOperationException("A failing plugin.");
             }
+        }
+
+        public class UncreatablePlugin : IDecoderPlugin {
+            public UncreatablePlugin(string name) {}
+            public void ScreenshotDecoded(string code) {}
         }
 
         public class RecordingPlugin : IDecoderPlugin {
