@@ -42,11 +42,9 @@ namespace WarcraftScreenshotReader {
         }
 
         public static string Decode(IImage screenshot, out bool checksumIsValid) {
-            const int skipLines = ScanHeight;
-
             // Only every ScanHeight-th row is scanned, so a marker shorter than five pixels can be
             // missed.
-            for (int y = 0; y < screenshot.Height; y += skipLines) {
+            for (int y = 0; y < screenshot.Height; y += ScanHeight) {
                 ReaderState state = ReaderState.ExpectingWhite;
                 int[] edgeLocations = new int[BarCount];
 
